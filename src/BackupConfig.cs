@@ -1,5 +1,4 @@
 using System;
-using PsaFactory;
 using Microsoft.Win32;
 
 namespace psadumpagent

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 
-using psadumpschema;
 using psabackupcommon;
 using psabackupcommon.Logger;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Data.SqlClient;
-using Microsoft.SqlServer.Management.Smo;
 
 namespace psadumpagent
 {

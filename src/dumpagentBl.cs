@@ -1,8 +1,4 @@
 using System;
-using psadumpschema;
-using PSA.Persistence;
-using PSA.mailmng;
-using psabackupcommon.AppLogic;
 
 namespace psadumpagent
 {
