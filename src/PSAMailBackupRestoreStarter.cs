@@ -132,6 +132,13 @@ namespace psadumpagent
 							// ends.
 							m_waitEvent.Reset();
 						}
+						// An exit already signalled stops the reader on its own; it is joined all the
+						// same.
+						else if (m_readThread != null)
+						{
+							m_readThread.Join();
+							m_readThread = null;
+						}
 					}
 					if (!s_readingStreamFailed) {
 						MailTask.TaskProgress = taskprogress;
@@ -152,14 +159,16 @@ namespace psadumpagent
 				}
 				finally
 				{
-					// Clearing the process also changes syncObject, so later locks take a
-					// different object or throw on null.
+					m_workProcess.Dispose();
 					m_workProcess = null;
 					MailTask.TaskProgress = origTaskProgress;
 					MailTask.CloseAllTask();
-					if (m_waitEvent != null)
-						m_waitEvent.Close();
-					m_waitEvent = null;
+					lock (syncObject)
+					{
+						if (m_waitEvent != null)
+							m_waitEvent.Close();
+						m_waitEvent = null;
+					}
 				}
 			}
 		}
@@ -172,12 +181,12 @@ namespace psadumpagent
 			set { m_workDirectory = value; }
 		}
 		/// <summary>
-		/// The lock object is the running Process itself, so it changes with every launch and is
-		/// null when no utility is running.
+		/// One lock object for all runs, so the Exited handler can still take it after
+		/// WaitForTerminate has cleared the process.
 		/// </summary>
 		private static object syncObject
 		{
-			get { return m_workProcess; }
+			get { return m_syncObject; }
 		}
 		#endregion
 
@@ -203,8 +212,9 @@ namespace psadumpagent
 					throw new BUFatalException("Process already started!");
 
 				// Cleared before each launch so an earlier failure does not suppress this run's
-				// exit-code check.
+				// exit-code check and an earlier run's unfinished record does not start its output.
 				s_readingStreamFailed = false;
+				m_readStream.SetLength(0);
 				ProcessStartInfo psInfo = new ProcessStartInfo();
 				psInfo.FileName = utilName;
 				if (arguments != null)
@@ -220,6 +230,8 @@ namespace psadumpagent
 				// Exited must be hooked before raising events is enabled, so a fast exit still
 				// sets the wait event.
 				m_workProcess.EnableRaisingEvents = true;
+				// The outer task is opened before the reader starts, so the utility's tasks nest in it.
+				MailTask.NewTask(TaskName);
 				m_readThread = new Thread(new ThreadStart(readStreamProc));
 				m_readThread.Start();
 
@@ -229,7 +241,6 @@ namespace psadumpagent
 					m_workProcess.StandardInput.WriteLine(InputInfo);
 					m_workProcess.StandardInput.Flush();
 				}
-				MailTask.NewTask(TaskName);
 			}
 			catch(Exception ex)
 			{
@@ -276,12 +287,15 @@ namespace psadumpagent
 						case 1:
 						{
 							// EndRead blocks until the pending read finishes, so the chunk already
-							// requested is still stored before returning.
+							// requested is still stored. The background reader returns then; the
+							// caller's thread reads on to the end of the output.
 							int sizeRead = m_workProcess.StandardOutput.BaseStream.EndRead(aResult);
 							if (sizeRead > 0)
 							{
 								m_readStream.Write(readBuffer, 0, sizeRead);
 								parseReadData();
+								if (Thread.CurrentThread != m_readThread)
+									continue;
 							}
 							return;
 						}
@@ -349,6 +363,8 @@ namespace psadumpagent
 							MailTask.EndCurrentTask();
 						else if (isKey(ref log, ProgressTypes.Error))
 							MailTask.AddError("Mail content restoration error: " + log, null);
+						else if (isKey(ref log, ProgressTypes.Warning))
+							MailTask.AddWarning(log, null);
 						else if (isKey(ref log, ProgressTypes.LogError))
 							MailTask.AddLog(log, null);
 						else if (isKey(ref log, ProgressTypes.Step))
@@ -388,6 +404,7 @@ namespace psadumpagent
 
 		#region Private Data
 		private static string m_workDirectory = null;
+		private static readonly object m_syncObject = new object();
 		private static MemoryStream m_readStream = new MemoryStream();
 		private static byte[] m_separator = { 0x2E };
 		#endregion

@@ -152,6 +152,13 @@ namespace psadumpagent
 							m_readThread = null;
 							m_waitEvent.Reset();
 						}
+						// An exit already signalled stops the reader on its own; it is joined all the
+						// same.
+						else if(m_readThread != null)
+						{
+							m_readThread.Join();
+							m_readThread = null;
+						}
 					}
 					if(!s_readingStreamFailed)
 					{
@@ -178,12 +185,16 @@ namespace psadumpagent
 				{
 					// Always restores the previous progress and closes every open task, so a later
 					// execUtil can start a new utility.
+					m_workProcess.Dispose();
 					m_workProcess = null;
 					MailTask.TaskProgress = oldProgress;
 					MailTask.CloseAllTask();
-					if(m_waitEvent != null)
-						m_waitEvent.Close();
-					m_waitEvent = null;
+					lock(syncObject)
+					{
+						if(m_waitEvent != null)
+							m_waitEvent.Close();
+						m_waitEvent = null;
+					}
 				}
 			}
 		}
@@ -203,14 +214,14 @@ namespace psadumpagent
 		#endregion
 		#region protected data part
 		/// <summary>
-		/// The lock object is the current process, so the lock is taken on whichever process is
-		/// running.
+		/// One lock object for all runs, so the Exited handler can still take it after
+		/// WaitForTerminate has cleared the process.
 		/// </summary>
 		private static object syncObject
 		{
 			get
 			{
-				return m_workProcess;
+				return m_syncObject;
 			}
 		}
 
@@ -231,8 +242,10 @@ namespace psadumpagent
 				if(m_workProcess!=null)
 					throw new BUFatalException("Process alreary started!");
 
-				// Clears a failure left from the previous run before the new output is read.
+				// Clears a failure and an unfinished record left from the previous run before the new
+				// output is read.
 				s_readingStreamFailed=false;		
+				m_readStream.SetLength(0);
 				ProcessStartInfo psi = new ProcessStartInfo();
 				psi.FileName=utilName;
 				if(arguments!=null)
@@ -245,6 +258,9 @@ namespace psadumpagent
 				m_waitEvent = new ManualResetEvent(false);
 				m_workProcess.Exited+=new EventHandler(m_workProcess_Exited);
 				m_workProcess.EnableRaisingEvents=true;
+				// The outer task is opened after the start, so a failed start opens no task, and before
+				// the reader, so the utility's tasks nest in it.
+				MailTask.NewTask(TaskName);
 				// The reader starts before input is written, so the utility's output is drained
 				// while it reads its stdin.
 				m_readThread = new Thread(new ThreadStart(readStreamProc));
@@ -254,9 +270,7 @@ namespace psadumpagent
 					m_workProcess.StandardInput.WriteLine(InputInfo);
 					m_workProcess.StandardInput.Flush();
 				}
-				// The outer task is opened after the start, so any failure above opens no task.
 				// Every failure is rethrown as BUFatalException.
-				MailTask.NewTask(TaskName);
 			}
 			catch(Exception ex)
 			{
@@ -293,12 +307,15 @@ namespace psadumpagent
 					}
 					else
 					{
-						// execute end
+						// execute end: the background reader stops after this read; the caller's thread
+						// reads on to the end of the output.
 						int byteread = m_workProcess.StandardOutput.BaseStream.EndRead(ior);
 						if(byteread>0)
 						{
 							m_readStream.Write(buffer, 0, byteread);
 							parseReadData();
+							if(Thread.CurrentThread != m_readThread)
+								continue;
 						}
 						break;
 					}
@@ -386,6 +403,10 @@ namespace psadumpagent
 						{
 							MailTask.AddError(data, null);
 						}
+						else if(isKey(ref data, ProgressTypes.Warning))
+						{
+							MailTask.AddWarning(data, null);
+						}
 						else if(isKey(ref data, ProgressTypes.LogError))
 						{
 							MailTask.AddLog(data, null);
@@ -424,6 +445,7 @@ namespace psadumpagent
 		}
 
 		private static string m_workDirectory = null;
+		private static readonly object m_syncObject = new Object();
 		private static MemoryStream m_readStream = new MemoryStream();
 		private static byte[] m_separator = new byte[]{0x2e};
 

@@ -51,6 +51,8 @@ namespace MailUtility
 			{
 				string domainName = domain.GetAttribute("Name");
 				Record("TaskStart:" + domainName);
+				if (domain.SelectNodes("Account").Count == 0)
+					Record("Warning:" + domainName + " has no mailboxes");
 				foreach (XmlElement account in domain.SelectNodes("Account"))
 				{
 					string mailbox = account.GetAttribute("Name") + "@" + domainName;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace psadumpagent.Tests
@@ -17,11 +18,13 @@ namespace psadumpagent.Tests
             public List<string> Tasks = new List<string>();
             public List<string> Logs = new List<string>();
             public List<string> Errors = new List<string>();
+            public List<string> Warnings = new List<string>();
+            public int ErrorDelay;
 
             public void addLog(string name) { Logs.Add(name); }
             public ITask startTask(string name) { Tasks.Add(name); return this; }
-            public void showError(string message, string details) { Errors.Add(message); }
-            public bool showWarning(string message, string details) { return true; }
+            public void showError(string message, string details) { Thread.Sleep(ErrorDelay); Errors.Add(message); }
+            public bool showWarning(string message, string details) { Warnings.Add(message); return true; }
             void ITask.addLog(string name) { }
             public void Dispose() { }
         }
@@ -72,11 +75,13 @@ namespace psadumpagent.Tests
         {
             string dump = Path.Combine(m_dir, "mail.dump");
             Sink sink = new Sink();
-            PSAMailBackupRestoreStarter.StartMailContentBackup("Mail content backup", Accounts, m_dir, dump);
+            string accounts = Accounts.Replace("</Accounts>", "<Domain Name=\"example.net\"/></Accounts>");
+            PSAMailBackupRestoreStarter.StartMailContentBackup("Mail content backup", accounts, m_dir, dump);
             PSAMailBackupRestoreStarter.WaitForTerminate(sink);
             Assert.Contains("Mail content backup", sink.Tasks);
             AssertSawBothDomains(sink);
             Assert.Empty(sink.Errors);
+            Assert.Equal(new[] { "example.net has no mailboxes" }, sink.Warnings);
             return dump;
         }
 
@@ -101,6 +106,28 @@ namespace psadumpagent.Tests
             Assert.Equal(new[] { "Mail content restoration error: carol@example.org is not in the dump" }, sink.Errors);
             Assert.DoesNotContain("carol@example.org", sink.Logs);
             Assert.False(File.Exists(dump));
+        }
+
+        // The sink is slower than the utility, which exits with much of its output still unread.
+        [Fact]
+        public void RestoreReportsEveryErrorTheUtilityWroteBeforeItExited()
+        {
+            string dump = Path.Combine(m_dir, "empty.dump");
+            File.WriteAllText(dump, "");
+            StringBuilder accounts = new StringBuilder("<Accounts><Domain Name=\"example.com\">");
+            for (int i = 0; i < 600; i++)
+                accounts.AppendFormat("<Account Name=\"user{0}\" Pwd=\"pw\"/>", i);
+            accounts.Append("</Domain></Accounts>");
+
+            Sink sink = new Sink { ErrorDelay = 1 };
+            PSAMailBackupRestoreStarter.StartMailContentRestore("Mail content restoring", accounts.ToString(), m_dir, dump, false);
+            PSAMailBackupRestoreStarter.WaitForTerminate(sink);
+            Assert.Equal(600, sink.Errors.Count);
+
+            sink = new Sink { ErrorDelay = 1 };
+            PSAMailbrStarter.StartMailContentRestore("Mail content restoring", accounts.ToString(), m_dir, dump, false);
+            PSAMailbrStarter.WaitForTerminate(sink);
+            Assert.Equal(600, sink.Errors.Count);
         }
 
         [Fact]
