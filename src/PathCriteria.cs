@@ -241,15 +241,15 @@ namespace psadumpagent
 			m_pattern = pattern;
         }
 		/// <summary>
-		/// Escape first, then restore the wildcards: "*.log" becomes ".*\.log". "?" maps to ".?",
-		/// so it also matches zero characters.
+		/// Escape first, then restore the wildcards and anchor the whole name: "*.log" becomes
+		/// "^.*\.log$". "?" maps to ".?", so it also matches zero characters.
 		/// </summary>
 		private static string DoEscape(string pattern) 
 		{
 			pattern = Regex.Escape(pattern);
 			pattern = pattern.Replace("\\*", ".*");
 			pattern = pattern.Replace("\\?", ".?");
-			return pattern;
+			return "^" + pattern + "$";
 		}
 		public string Pattern  
 		{

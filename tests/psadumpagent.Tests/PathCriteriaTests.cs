@@ -40,6 +40,7 @@ namespace psadumpagent.Tests
             Assert.True(criteria.IsMatch("error.log"));
             Assert.True(criteria.IsMatch("ERROR.LAG"));
             Assert.False(criteria.IsMatch("error.txt"));
+            Assert.False(criteria.IsMatch("error.log.bak"));
         }
 
         [Fact]
