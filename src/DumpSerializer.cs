@@ -483,10 +483,14 @@ namespace psadumpagent
             }
             else
             {
-                // Here a sole top-level reseller, client or domain may become the main object.
-                size += serializeResellers(Dump.reseller, true, relatedDumps);
-                size += serializeClients(Dump.client, true, relatedDumps);
-                size += serializeDomains(Dump.domain, true, relatedDumps);
+                // Here a reseller, client or domain that is the sole top-level object may become the
+                // main object.
+                bool canMain = (Dump.reseller == null ? 0 : Dump.reseller.Length)
+                    + (Dump.client == null ? 0 : Dump.client.Length)
+                    + (Dump.domain == null ? 0 : Dump.domain.Length) == 1;
+                size += serializeResellers(Dump.reseller, canMain, relatedDumps);
+                size += serializeClients(Dump.client, canMain, relatedDumps);
+                size += serializeDomains(Dump.domain, canMain, relatedDumps);
                 // Still null means no object became main, so an admin object is built to hold the
                 // main file.
                 if (MainDumpFileName == null)
