@@ -13,14 +13,15 @@ namespace psadumpagent
             // initialization.
             try {
                 m_DebugMode = false;
-                RegistryKey configKey = OpenConfigKey();
-                if (configKey == null)
-                    return;
-                object value = configKey.GetValue("Debug");
-                if (value != null) {
-                    // A non-int "Debug" value throws on this cast; the empty catch then leaves
-                    // debug mode off.
-                    m_DebugMode = 0 != (int)value;
+                using (RegistryKey configKey = OpenConfigKey()) {
+                    if (configKey == null)
+                        return;
+                    object value = configKey.GetValue("Debug");
+                    if (value != null) {
+                        // A non-int "Debug" value throws on this cast; the empty catch then leaves
+                        // debug mode off.
+                        m_DebugMode = 0 != (int)value;
+                    }
                 }
             }
             catch { }
@@ -45,13 +46,14 @@ namespace psadumpagent
         public static bool DumpMsSqlToScript
         {
             get {
-                RegistryKey configKey = OpenConfigKey();
-                if (configKey != null) {
-                    object value = configKey.GetValue("DumpMsSqlToScript");
-                    if(value != null) {
-                        // Only the text "false" (any case, trimmed) disables script dumps; any
-                        // other value, such as "0" or "no", keeps them on.
-                        return value.ToString().Trim().ToLower() != "false";
+                using (RegistryKey configKey = OpenConfigKey()) {
+                    if (configKey != null) {
+                        object value = configKey.GetValue("DumpMsSqlToScript");
+                        if(value != null) {
+                            // Only the text "false" (any case, trimmed) disables script dumps; any
+                            // other value, such as "0" or "no", keeps them on.
+                            return value.ToString().Trim().ToLower() != "false";
+                        }
                     }
                 }
                 // Script dumping is on by default when the key or value is absent.
