@@ -128,11 +128,12 @@ namespace psadumpagent
 
 		/// <summary>
 		/// Groups accounts per domain; m_domains keeps first-seen order, so output order follows
-		/// the order accounts were added. Each call appends the accounts to the per-domain lists
-		/// again.
+		/// the order accounts were added. Each call gathers them anew.
 		/// </summary>
 		protected void GatherDomainsInfo()
 		{
+			m_domains.Clear();
+			m_domainMails.Clear();
 			foreach (MailName mail in m_mailNames)
 			{
 				if (!m_domains.Contains(mail.DomainName))
@@ -407,6 +408,7 @@ namespace psadumpagent
 			finally
 			{
 				// Runs on every path, so WaitFor never stays blocked after the worker ends.
+				PSAMailBackupRestoreStarter.OnReadingStreamError -= new PSAMailBackupRestoreStarter.ErrorEventHandler(PSAMailBackupRestoreStarter_OnReadingStreamError);
 				m_waitObject.Set();
 				m_runned = false;
 			}

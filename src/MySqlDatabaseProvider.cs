@@ -16,9 +16,11 @@ namespace psadumpagent
         private static void load()
         {
             psabackupcommon.Logger.Logger.Debug("Loading database providers");
-            m_providers = new Dictionary<Types.DatabaseType, DatabaseProvider>();
-            m_providers[Types.DatabaseType.mssql] = new MsSqlDatabaseProvider();
-            m_providers[Types.DatabaseType.mysql] = new MySqlDatabaseProvider();
+            // Filled before it is shared, so a concurrent first call never sees it empty.
+            Dictionary<Types.DatabaseType, DatabaseProvider> providers = new Dictionary<Types.DatabaseType, DatabaseProvider>();
+            providers[Types.DatabaseType.mssql] = new MsSqlDatabaseProvider();
+            providers[Types.DatabaseType.mysql] = new MySqlDatabaseProvider();
+            m_providers = providers;
         }
 
         /// <summary>
