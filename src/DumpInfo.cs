@@ -212,11 +212,11 @@ namespace psadumpagent
             if (cid.referrer != null && cid.referrer.Value && !String.IsNullOrEmpty(cid.offset))
                 includes = new string[] { cid.offset };
             List<string> volumes = new List<string>();
-            foreach (ContentFile cf3 in cid.ContentFile)
+            foreach (ContentFile cf in cid.ContentFile)
             {
                 // Stored volume names are relative to the cid path, so each is joined with it
                 // before unpacking; all volumes are passed together in their stored order.
-                volumes.Add(Path.Combine(cid.path, cf3.Value));
+                volumes.Add(Path.Combine(cid.path, cf.Value));
             }
 			Env.addDebug(String.Format("RepositoryHelper:unpackcid '{0}' to '{1}'",cid.str(),toDir));
             if (includes!=null)
