@@ -354,7 +354,7 @@ namespace psadumpagent
 				// data.
 				for (int i = 1; i < len - 1; ++i)
 				{
-					if (array[i] == 0x2E && array[i + 1] == 0x0D && array[i - 1] == 0x0A)
+					if (array[i] == m_separator[0] && array[i + 1] == 0x0D && array[i - 1] == 0x0A)
 					{
 						string log = Encoding.UTF8.GetString(array, lastpos, i - lastpos).Trim();
 						if (isKey(ref log, ProgressTypes.TaskStart))
