@@ -162,12 +162,10 @@ namespace psadumpagent
 					}
 					if(!s_readingStreamFailed)
 					{
-						{
-							// Switching progress replays the open task stack and buffered messages
-							// into the new target.
-							MailTask.TaskProgress = taskprogress;
-							readStreamProc();
-						}
+						// Switching progress replays the open task stack and buffered messages
+						// into the new target.
+						MailTask.TaskProgress = taskprogress;
+						readStreamProc();
 						// The exit code is checked only after all output has been read, and not
 						// when reading failed and the process was killed.
 						m_workProcess.WaitForExit();
