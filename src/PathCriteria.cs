@@ -208,7 +208,7 @@ namespace psadumpagent
 		{
 			get 
 			{
-                return "Wildcard=" + m_regex.ToString(); ;
+                return "Wildcard=" + m_regex.ToString();
 			}
 		}		
 		
