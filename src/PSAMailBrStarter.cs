@@ -339,9 +339,8 @@ namespace psadumpagent
 			
 			// Each handler runs in its own try block, so one failing handler does not stop the
 			// rest.
-			foreach(Delegate d in s_onReadingStreamError.GetInvocationList())
+			foreach(ErrorEventHandler hook in s_onReadingStreamError.GetInvocationList())
 			{
-				ErrorEventHandler hook = (ErrorEventHandler)d;
 				try
 				{
 					hook(ex);
