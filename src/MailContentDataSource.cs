@@ -342,8 +342,7 @@ namespace psadumpagent
 				return;
 			}
 
-			ThreadStart starter = new ThreadStart(this.WorkingTask);
-			Thread thread = new Thread(starter);
+			Thread thread = new Thread(new ThreadStart(this.WorkingTask));
 			thread.IsBackground = true;
 			// Set before Start so that WaitFor called right after Run waits even if the thread has
 			// not begun yet.
